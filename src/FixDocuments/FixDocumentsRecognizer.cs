@@ -257,7 +257,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
                     debugImage.SaveToDebugFolder("with_issuer");
                 }
 
-                var result = _segmentsRecognizer.RecognizeSegments(recognizedBoxes, imageToRecognize, whitelist: entityType.Whitelist);
+                var result = _segmentsRecognizer.RecognizeSegments(recognizedBoxes, imageToRecognize, whiteList: entityType.Whitelist);
                 recognizedSegments[boxName] = string.Join(" ", result.Select(x => x.Text));
 
                 if (_config.Debug)
