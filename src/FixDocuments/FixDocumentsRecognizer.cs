@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Google.OrTools.Sat;
@@ -450,10 +451,10 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
             number = rawNumber;
         }
 
-        // Spaces become dots, so "01 02 1990" is parsed as "01.02.1990" under the current culture.
-        // A failed parse leaves DateOnly.MinValue.
-        DateOnly.TryParse(properties.GetValueOrDefault("dob")?.Replace(" ", "."), out var birthDate);
-        DateOnly.TryParse(properties.GetValueOrDefault("issue_date")?.Replace(" ", "."), out var issueDate);
+        // Spaces become dots, so "01 02 1990" is parsed as "01.02.1990" under the Russian culture,
+        // day first, as the passport prints it. A failed parse leaves DateOnly.MinValue.
+        DateOnly.TryParse(properties.GetValueOrDefault("dob")?.Replace(" ", "."), CultureInfo.GetCultureInfo("ru-RU"), DateTimeStyles.None, out var birthDate);
+        DateOnly.TryParse(properties.GetValueOrDefault("issue_date")?.Replace(" ", "."), CultureInfo.GetCultureInfo("ru-RU"), DateTimeStyles.None, out var issueDate);
         var sex = (properties.GetValueOrDefault("sex") ?? string.Empty).ToUpper();
 
         // Checks Cyrillic first letters. Anything else gives a null gender.
