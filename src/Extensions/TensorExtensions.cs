@@ -11,15 +11,16 @@ internal static class TensorExtensions
     public static int Argmax(this Tensor<float> tensor, int axis, int[] indices)
     {
         var position = (int[])indices.Clone();
+        position[axis] = 0;
         int best = 0;
-        float bestValue = float.NegativeInfinity;
+        float bestValue = tensor[position];
 
-        for (int i = 0; i < tensor.Dimensions[axis]; i++)
+        for (int i = 1; i < tensor.Dimensions[axis]; i++)
         {
             position[axis] = i;
             float value = tensor[position];
 
-            if (i == 0 || value > bestValue)
+            if (value > bestValue)
             {
                 best = i;
                 bestValue = value;
