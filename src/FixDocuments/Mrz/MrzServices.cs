@@ -15,6 +15,8 @@ internal static class MrzServices
 
     private const int LineLength = 44;
 
+    private static readonly int[] CheckWeights = [7, 3, 1];
+
     public static Dictionary<string, string> DecodeUniversalMrz(Dictionary<string, string> fields, string documentType)
     {
         if (!fields.TryGetValue("mrz1", out var mrz1) || !fields.TryGetValue("mrz2", out var mrz2))
@@ -101,7 +103,7 @@ internal static class MrzServices
     /// </summary>
     private static bool HasValidCheckDigit(string value, char checkDigit)
     {
-        var sum = value.Select((c, i) => CharValue(c) * new[] { 7, 3, 1 }[i % 3]).Sum();
+        var sum = value.Select((c, i) => CharValue(c) * CheckWeights[i % 3]).Sum();
 
         return char.IsDigit(checkDigit) && sum % 10 == checkDigit - '0';
     }
