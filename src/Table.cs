@@ -86,10 +86,11 @@ namespace Cyriren.AI.OCR
                              if (span > 1)
                              {
                                  // A spanning cell spreads its longest line over its columns,
-                                 // minus the shared separator characters. For example, 11
-                                 // characters over 3 columns gives (11 - 2) / 3 = 3 per column.
+                                 // minus the shared separator characters, rounding up so the
+                                 // span holds it. For example, 11 characters over 3 columns gives
+                                 // (11 - 2) / 3 = 3 per column, and 16 over 2 gives 15 / 2 = 8.
                                  // The minimum is 1.
-                                 maxLen = Math.Max(1, (maxLen - (span - 1)) / span);
+                                 maxLen = Math.Max(1, (int)Math.Ceiling((maxLen - (span - 1)) / (double)span));
                              }
                              return maxLen;
                          })

@@ -8,7 +8,7 @@ public class TableTests
     {
         Cells =
         [
-            new Cell { Text = "Name", FirstRow = 0, LastRow = 0, FirstColumn = 0, LastColumn = 1 },
+            new Cell { Text = "two columns wide", FirstRow = 0, LastRow = 0, FirstColumn = 0, LastColumn = 1 },
             new Cell { Text = "Ivan", FirstRow = 1, LastRow = 1, FirstColumn = 0, LastColumn = 0 },
             new Cell { Text = "Ivanov", FirstRow = 1, LastRow = 1, FirstColumn = 1, LastColumn = 1 }
         ]
@@ -17,15 +17,15 @@ public class TableTests
     [Fact]
     public void Spanning_cell_renders_as_csv_and_grid()
     {
-        Assert.Equal(Environment.NewLine + "Name" + Environment.NewLine + "Ivan | Ivanov", SpanningTable.ToCSVText());
+        Assert.Equal(Environment.NewLine + "two columns wide" + Environment.NewLine + "Ivan | Ivanov", SpanningTable.ToCSVText());
         Assert.Equal(SpanningTable.ToCSVText(), ((ITextBlock)SpanningTable).Text);
 
         var expected = string.Join(Environment.NewLine,
-            "┌───────────┐",
-            "│Name       │",
-            "├────┼──────┤",
-            "│Ivan│Ivanov│",
-            "└────┴──────┘");
+            "┌─────────────────┐",
+            "│two columns wide │",
+            "├────────┼────────┤",
+            "│Ivan    │Ivanov  │",
+            "└────────┴────────┘");
         Assert.Equal(expected, SpanningTable.ToAsciiText());
     }
 
