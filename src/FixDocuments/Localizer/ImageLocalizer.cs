@@ -130,7 +130,7 @@ internal class ImageLocalizer : IImageLocalizer
         // (-1, -1).
         var extremePoints = edgesDict.Values.Select(v => v.Count > 0 ? v.OrderByDescending(x => x.Item2).First().Item1 : new Point(-1, -1)).ToArray();
         // if for some side we don't have a point - the whole image is valid
-        if (extremePoints.Any(p => p.X == -1 && p.Y == -1)) return CropSegment(img, bbox.Select(p => new Point(p.Y, p.X)).ToArray(), true);
+        if (extremePoints.Any(p => p.X == -1 && p.Y == -1)) return CropSegment(img, bbox, true);
         // if we have a 2-split document, then we need to determine whether the points should be (0, 2) or (1, 3)
         var splitParts = new[] {
             new[] { extremeBbox[0], extremePoints[0], extremePoints[2], extremeBbox[3] },
