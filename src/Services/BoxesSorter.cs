@@ -31,7 +31,11 @@ namespace Cyriren.AI.OCR.Services
             var quickBoxes = paragraphs.Select(p => BoxesUnion(p.Select(lb => lb.Item1).ToList()))
                                           .ToList();
 
-            quickBoxes = quickBoxes.OrderBy(x => x[1]).ToList();
+            // Paragraphs are put in top-y order together with their boxes, so the reading-order
+            // indexes below point at the same paragraphs in both lists.
+            var topOrder = Enumerable.Range(0, quickBoxes.Count).OrderBy(i => quickBoxes[i][1]).ToList();
+            quickBoxes = topOrder.Select(i => quickBoxes[i]).ToList();
+            paragraphs = topOrder.Select(i => paragraphs[i]).ToList();
 
             var paragraphOrder = ReadingOrderSort(quickBoxes);
 
