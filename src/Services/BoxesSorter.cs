@@ -148,8 +148,8 @@ namespace Cyriren.AI.OCR.Services
 
 
             var paragraphBoxes = paragraphs.Select(p => BoxesUnion(p.Select(lb => lb.Item1).ToList())).ToList();
-            // Smallest paragraphs come first, so each is checked for containment in every larger
-            // one.
+            // Smallest paragraphs come first, so each moves into the smallest larger one that
+            // holds it.
             var idxsToRemove = Enumerable.Range(0, paragraphs.Count)
                                   .OrderBy(i => paragraphBoxes[i][2] * paragraphBoxes[i][3])
                                   .ToList();
@@ -175,6 +175,7 @@ namespace Cyriren.AI.OCR.Services
                         paragraphs[idx2].AddRange(paragraphs[idx1]);
 
                         paragraphBoxes[idx2] = BoxesUnion(paragraphs[idx2].Select(lb => lb.Item1).ToList());
+                        break;
                     }
                 }
             }

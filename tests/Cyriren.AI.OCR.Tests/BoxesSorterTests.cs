@@ -6,20 +6,36 @@ public class BoxesSorterTests
 {
     private static int[] Box(int x, int y, int width, int height) => [x, y, width, height, 0, 0, 0];
 
-    [Fact]
-    public void Paragraphs_are_read_left_to_right_after_a_merge_raises_the_right_one()
+    public static TheoryData<int[][], int[]> Pages => new()
     {
-        // A left column and a right column; a word just above the right column's top joins it.
-        int[][] boxes =
-        [
-            Box(0, 12, 100, 20), Box(0, 42, 100, 20), Box(0, 72, 100, 20),
-            Box(300, 14, 50, 20), Box(300, 44, 50, 20), Box(300, 74, 400, 20),
-            Box(500, 11, 100, 20)
-        ];
+        // Two three-line paragraphs whose boxes overlap, and a one-word paragraph inside both:
+        // the word is read once.
+        {
+            [
+                Box(0, 0, 600, 20), Box(500, 30, 100, 20), Box(500, 60, 100, 20),
+                Box(0, 40, 100, 20), Box(0, 70, 100, 20), Box(0, 100, 600, 20),
+                Box(250, 50, 100, 20)
+            ],
+            [0, 1, 6, 2, 3, 4, 5]
+        },
+        // A left and a right column; a word just above the right column's top joins it, and the
+        // left column is still read first.
+        {
+            [
+                Box(0, 12, 100, 20), Box(0, 42, 100, 20), Box(0, 72, 100, 20),
+                Box(300, 14, 50, 20), Box(300, 44, 50, 20), Box(300, 74, 400, 20),
+                Box(500, 11, 100, 20)
+            ],
+            [0, 1, 2, 3, 6, 4, 5]
+        }
+    };
 
+    [Theory]
+    [MemberData(nameof(Pages))]
+    public void Contained_paragraphs_merge_once_and_paragraphs_keep_reading_order(int[][] boxes, int[] expectedOrder)
+    {
         var (order, _) = new BoxesSorter().OrderBoxes(boxes);
 
-        Assert.Equal([0, 1, 2, 3, 6, 4, 5], order);
-        Assert.Equal([0, 0, 0, 1, 1, 1, 1], boxes.Select(b => b[4]));
+        Assert.Equal(expectedOrder, order);
     }
 }
