@@ -33,7 +33,10 @@ internal class MrzRecognizer : IMrzRecognizer
             indices[2] = 1;
             
         for (int i = 0; i < 100; ++i)
+        {
+            indices[1] = i;
             seq[indices] = 1.0f;
+        }
 
         // The shape comes from InputShape, so the prepared image must come out exactly that size
         // for the buffer to match.
