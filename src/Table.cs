@@ -137,7 +137,8 @@ namespace Cyriren.AI.OCR
                 sb.AppendLine(rowLine == 0 ? "┐" : "┤");
 
                 // The map is keyed by FirstColumn, so a cell spanning several columns is split and
-                // measured once. The tallest cell sets the row height.
+                // measured once. A cell spanning several rows is printed in its first row only, and
+                // the rows below leave its area blank. The tallest cell sets the row height.
                 Dictionary<int, (Cell Cell, string[] Lines)> contents = new Dictionary<int, (Cell, string[])>();
                 int rowHeight = 1;
                 for (int col = 0; col <= maxCol; col++)
@@ -145,7 +146,7 @@ namespace Cyriren.AI.OCR
                     Cell? cell = GetCellAt(rowLine, col);
                     if (cell != null && !contents.ContainsKey(cell.FirstColumn))
                     {
-                        string[] lines = cell.Text.Split('\n');
+                        string[] lines = rowLine == cell.FirstRow ? cell.Text.Split('\n') : [];
                         contents[cell.FirstColumn] = (cell, lines);
                         rowHeight = Math.Max(rowHeight, lines.Length);
                     }

@@ -27,6 +27,22 @@ public class TableTests
             "│Ivan    │Ivanov  │",
             "└────────┴────────┘");
         Assert.Equal(expected, SpanningTable.ToAsciiText());
+
+        var rowSpanning = new Table
+        {
+            Cells =
+            [
+                new Cell { Text = "Name", FirstRow = 0, LastRow = 1, FirstColumn = 0, LastColumn = 0 },
+                new Cell { Text = "Ivan", FirstRow = 0, LastRow = 0, FirstColumn = 1, LastColumn = 1 },
+                new Cell { Text = "Ivanov", FirstRow = 1, LastRow = 1, FirstColumn = 1, LastColumn = 1 }
+            ]
+        };
+        Assert.Equal(string.Join(Environment.NewLine,
+            "┌────┬──────┐",
+            "│Name│Ivan  │",
+            "├    │──────┤",
+            "│    │Ivanov│",
+            "└────┴──────┘"), rowSpanning.ToAsciiText());
     }
 
     [Fact]
