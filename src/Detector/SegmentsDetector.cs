@@ -87,10 +87,10 @@ namespace Cyriren.AI.OCR.Detector
                     continue;
                 }
 
-                // Converts a centre to the top-left corner, clamped to 0, and the next steps map
-                // it from model space back to page pixels.
-                blues[i, 0] = Math.Max(0, blues[i, 0] - blues[i, 2] / 2);
-                blues[i, 1] = Math.Max(0, blues[i, 1] - blues[i, 3] / 2);
+                // Converts a centre to the top-left corner, and the next steps map it from model
+                // space back to page pixels.
+                blues[i, 0] = blues[i, 0] - blues[i, 2] / 2;
+                blues[i, 1] = blues[i, 1] - blues[i, 3] / 2;
 
                 blues[i, 0] = blues[i, 0] / pad;
                 blues[i, 1] = blues[i, 1] / pad;
@@ -98,9 +98,12 @@ namespace Cyriren.AI.OCR.Detector
                 blues[i, 3] = blues[i, 3] / pad;
 
                 // From here columns 2 and 3 hold right and bottom edges clipped to the image, not
-                // width and height.
+                // width and height. The left and top edges are clamped to 0 only after that, so
+                // clipping them does not move the right and bottom edges.
                 blues[i, 2] = Math.Min(image.Width, blues[i, 0] + blues[i, 2]);
                 blues[i, 3] = Math.Min(image.Height, blues[i, 1] + blues[i, 3]);
+                blues[i, 0] = Math.Max(0, blues[i, 0]);
+                blues[i, 1] = Math.Max(0, blues[i, 1]);
 
                 elements.Add(new() { Index = i, Conf = conf });
             }
