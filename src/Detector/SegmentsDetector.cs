@@ -205,7 +205,7 @@ namespace Cyriren.AI.OCR.Detector
 
             if (debug)
             {
-                Mat copyImage = image.Clone();
+                using Mat copyImage = image.Clone();
 
                 for (int i = 0; i < nmsOutput.Length; i++)
                 {
@@ -249,10 +249,12 @@ namespace Cyriren.AI.OCR.Detector
                 Cv2.Resize(image, scaledImage, new Size(0, 0), ratio, ratio, InterpolationFlags.Area);
             }
 
-            Mat paddedImage = new Mat();
+            using Mat paddedImage = new Mat();
             // Pads right and bottom with gray 114 to the exact model input size; the shape passed
             // to the model assumes this.
             Cv2.CopyMakeBorder(scaledImage, paddedImage, 0, size[0] - scaledImage.Height, 0, size[1] - scaledImage.Width, BorderTypes.Constant, new Scalar(114, 114, 114));
+            if (!ReferenceEquals(scaledImage, image))
+                scaledImage.Dispose();
             if (debug)
                 paddedImage.SaveToDebugFolder($"padded_for_detector");
 

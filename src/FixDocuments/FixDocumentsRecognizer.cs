@@ -244,7 +244,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
                 if (_config.Debug)
                 {
                     // Drawn on a copy so the red frames never reach recognition.
-                    var debugImage = imageToRecognize.Clone();
+                    using var debugImage = imageToRecognize.Clone();
 
                     for (var index = 0; index < recognizedBoxes.Length; index++)
                     {
@@ -266,6 +266,11 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
                     Console.WriteLine(boxName + ": " + string.Join(" ", result.Select(x => x.Text)));
                 }
             }
+        }
+
+        if (localizedImagePerportRotated.IsValueCreated)
+        {
+            localizedImagePerportRotated.Value.Dispose();
         }
 
         // Runs after every field is read, so decoded MRZ values can change the per-field results.
@@ -307,13 +312,14 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
         }
 
         // The Rect shares memory with the page; Clone detaches the crop.
-        var boxImage = new Mat(image, new Rect(box[0], box[1], box[2], box[3])).Clone();
-        var boxImageGray = new Mat();
+        using var region = new Mat(image, new Rect(box[0], box[1], box[2], box[3]));
+        using var boxImage = region.Clone();
+        using var boxImageGray = new Mat();
         // Expects three-channel RGB input.
         Cv2.CvtColor(boxImage, boxImageGray, ColorConversionCodes.RGB2GRAY, 0);
-        var boxImageBlured = new Mat();
+        using var boxImageBlured = new Mat();
         Cv2.GaussianBlur(boxImageGray, boxImageBlured, new Size(5, 5), 0, 0, BorderTypes.Default);
-        var boxImageBinarized = new Mat();
+        using var boxImageBinarized = new Mat();
         // Otsu picks the threshold itself, so the 0 passed is ignored. Pixels above it become 255.
         Cv2.Threshold(boxImageBlured, boxImageBinarized, 0, 255, ThresholdTypes.Otsu);
 
@@ -321,7 +327,8 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
 
         for (var i = 0; i < boxImageBinarized.Cols; i++)
         {
-            var colVal = Cv2.Sum(boxImageBinarized.Col(i))[0];
+            using var column = boxImageBinarized.Col(i);
+            var colVal = Cv2.Sum(column)[0];
 
             // 229.5 is 90% of 255, so a column counts as light when about nine in ten of its
             // pixels are white.

@@ -75,7 +75,7 @@ namespace Cyriren.AI.OCR.Recognizer
 
                     // The tensor shape comes from the classifier config, so every crop must
                     // already be padded to exactly that size for the buffer length to match.
-                    OrtValue classificationTensor = OrtValue.CreateTensorValueFromMemory(OrtMemoryInfo.DefaultInstance, classificationInput.Buffer, new long[] { oneClassBatch.Count, 1, _config.ClassificationModel.InputShape[0], _config.ClassificationModel.InputShape[1] });
+                    using OrtValue classificationTensor = OrtValue.CreateTensorValueFromMemory(OrtMemoryInfo.DefaultInstance, classificationInput.Buffer, new long[] { oneClassBatch.Count, 1, _config.ClassificationModel.InputShape[0], _config.ClassificationModel.InputShape[1] });
                     Dictionary<string, OrtValue> classificationInputs = new() { { "images", classificationTensor } };
 
                     using RunOptions classificationRunOptions = new();
@@ -106,6 +106,7 @@ namespace Cyriren.AI.OCR.Recognizer
                         }
                     }
 
+                    oneClassBatch.ForEach(crop => crop.Dispose());
                     oneClassBatch.Clear();
 
                     if (i == boxes.Length)
@@ -114,7 +115,8 @@ namespace Cyriren.AI.OCR.Recognizer
 
                 // Cloning detaches the crop from the page buffer, so later work on a crop cannot
                 // write into the source image.
-                Mat resultImage = new Mat(image, new Rect(boxes[i][0], boxes[i][1], boxes[i][2], boxes[i][3])).Clone();
+                using Mat region = new Mat(image, new Rect(boxes[i][0], boxes[i][1], boxes[i][2], boxes[i][3]));
+                Mat resultImage = region.Clone();
                 images.Add(resultImage);
 
                 // Crops are resized with the classifier's input shape and then fed unchanged to
@@ -122,6 +124,7 @@ namespace Cyriren.AI.OCR.Recognizer
                 oneClassBatch.Add(PrepareImageForRecognition(resultImage, _config.ClassificationModel.InputShape));
             }
 
+            images.ForEach(crop => crop.Dispose());
             return ConvertToSegments(boxes, results.ToArray());
         }
 
@@ -143,6 +146,7 @@ namespace Cyriren.AI.OCR.Recognizer
             {
                 paddedImage = new Mat();
                 Cv2.CopyMakeBorder(scaledImage, paddedImage, 0, 0, 0, size[1] - scaledImage.Width, BorderTypes.Constant, new Scalar(0, 0, 0));
+                scaledImage.Dispose();
             }
 
             Mat paddedImage2 = paddedImage;
@@ -150,6 +154,7 @@ namespace Cyriren.AI.OCR.Recognizer
             {
                 paddedImage2 = new Mat();
                 Cv2.CopyMakeBorder(paddedImage, paddedImage2, 0, size[0] - paddedImage.Height, 0, 0, BorderTypes.Constant, new Scalar(255, 255, 255));
+                paddedImage.Dispose();
             }
 
             return paddedImage2;
@@ -201,10 +206,10 @@ namespace Cyriren.AI.OCR.Recognizer
         {
             DenseTensor<float> recognitionInput = ImagesToTensorGrayscale(imagesBatch.ToArray());
 
-            OrtValue recognitionTensor = OrtValue.CreateTensorValueFromMemory(OrtMemoryInfo.DefaultInstance, recognitionInput.Buffer, new long[] { imagesBatch.Count, 1, config.InputShape[0], config.InputShape[1] });
+            using OrtValue recognitionTensor = OrtValue.CreateTensorValueFromMemory(OrtMemoryInfo.DefaultInstance, recognitionInput.Buffer, new long[] { imagesBatch.Count, 1, config.InputShape[0], config.InputShape[1] });
             Dictionary<string, OrtValue> inputs = new() { { "images", recognitionTensor } };
 
-            RunOptions runOptions = new();
+            using RunOptions runOptions = new();
             using IDisposableReadOnlyCollection<OrtValue> output = recognitionModel.Run(runOptions, inputs, recognitionModel.OutputNames);
 
             DenseTensor<float> textLogits = new(output[0].GetTensorDataAsSpan<float>().ToArray(), output[0].GetTensorTypeAndShape().Shape.Select(x => (int)x).ToArray());
@@ -276,10 +281,10 @@ namespace Cyriren.AI.OCR.Recognizer
         {
             DenseTensor<float> recognitionInput = ImagesToTensorGrayscale(imagesBatch.ToArray());
 
-            OrtValue recognitionTensor = OrtValue.CreateTensorValueFromMemory(OrtMemoryInfo.DefaultInstance, recognitionInput.Buffer, new long[] { imagesBatch.Count, 1, config.InputShape[0], config.InputShape[1] });
+            using OrtValue recognitionTensor = OrtValue.CreateTensorValueFromMemory(OrtMemoryInfo.DefaultInstance, recognitionInput.Buffer, new long[] { imagesBatch.Count, 1, config.InputShape[0], config.InputShape[1] });
             Dictionary<string, OrtValue> inputs = new() { { "images", recognitionTensor } };
 
-            RunOptions runOptions = new();
+            using RunOptions runOptions = new();
             using IDisposableReadOnlyCollection<OrtValue> output = recognitionModel.Run(runOptions, inputs, recognitionModel.OutputNames);
 
             DenseTensor<float> textLogits = new(output[0].GetTensorDataAsSpan<float>().ToArray(), output[0].GetTensorTypeAndShape().Shape.Select(x => (int)x).ToArray());

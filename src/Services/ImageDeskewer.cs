@@ -19,7 +19,7 @@ internal class ImageDeskewer : IImageDeskewer
     public DeskewResult Deskew(Mat image)
     {
         // Clone the original image to avoid modifying the input data directly.
-        var imageCloned = image.Clone();
+        using var imageCloned = image.Clone();
 
         // Determine the smallest dimension of the image (height or width).
         var minDimension = Math.Min(imageCloned.Rows, imageCloned.Cols);
@@ -36,10 +36,10 @@ internal class ImageDeskewer : IImageDeskewer
         }
 
         // Create a circular kernel
-        var kernel = CreateCircularKernel(kernelSize);
+        using var kernel = CreateCircularKernel(kernelSize);
 
         // Convert the image to grayscale if it has 3 channels; otherwise, clone the image directly.
-        var imageBlur = SafeConvertToGrayscale(imageCloned);
+        using var imageBlur = SafeConvertToGrayscale(imageCloned);
 
         // Apply a blur filter using the kernel to smooth the image.
         var blurk = Math.Max((int)(minDimension * 0.005) | 1, 1);
@@ -305,8 +305,8 @@ internal class ImageDeskewer : IImageDeskewer
     /// <returns>The cropped image.</returns>
     private static Mat CropBlankSpace(Mat image)
     {
-        var grayImageCrop = SafeConvertToGrayscale(image);
-        var threshold = new Mat();
+        using var grayImageCrop = SafeConvertToGrayscale(image);
+        using var threshold = new Mat();
         // Thresholds the image and sets all pixels that aren't black to white.
         Cv2.Threshold(grayImageCrop, threshold, 1, 255, ThresholdTypes.Binary);
         // Calculate the bounding box of the non-black pixels.

@@ -23,8 +23,9 @@ internal class MrzRecognizer : IMrzRecognizer
     {
         // The box is read as x, y, width, height. Clone copies the crop into its own continuous
         // buffer, because the grayscale conversion walks DataPointer as tightly packed rows.
-        Mat cropped = new Mat(image, new Rect(box[0], box[1], box[2], box[3])).Clone();
-        Mat imageForRecognition = PrepareImageForRecognition(cropped, _config.Parameters.InputShape);
+        using Mat region = new Mat(image, new Rect(box[0], box[1], box[2], box[3]));
+        using Mat cropped = region.Clone();
+        using Mat imageForRecognition = PrepareImageForRecognition(cropped, _config.Parameters.InputShape);
         DenseTensor<float> imageTensor = ImagesToTensorGrayscale(new[] { imageForRecognition });
         
         var seq = new DenseTensor<float>(new[] { 1, 100, 2 });
@@ -40,13 +41,13 @@ internal class MrzRecognizer : IMrzRecognizer
 
         // The shape comes from InputShape, so the prepared image must come out exactly that size
         // for the buffer to match.
-        var imageOrtValue = OrtValue.CreateTensorValueFromMemory(
+        using var imageOrtValue = OrtValue.CreateTensorValueFromMemory(
             OrtMemoryInfo.DefaultInstance, 
             imageTensor.Buffer, 
             new long[] { 1, _config.Parameters.InputShape[0], _config.Parameters.InputShape[1], 1 }
         );
 
-        var seqOrtValue = OrtValue.CreateTensorValueFromMemory(
+        using var seqOrtValue = OrtValue.CreateTensorValueFromMemory(
             OrtMemoryInfo.DefaultInstance, 
             seq.Buffer, 
             new long[] { 1, 100, 2 }
@@ -113,6 +114,7 @@ internal class MrzRecognizer : IMrzRecognizer
             widthPadImg = new Mat();
             int padding = size[1] - resizedImg.Width;
             Cv2.CopyMakeBorder(resizedImg, widthPadImg, 0, 0, 0, padding, BorderTypes.Constant, new Scalar(0, 0, 0));
+            resizedImg.Dispose();
         }
         
         // 高度填充（白色）
@@ -124,6 +126,7 @@ internal class MrzRecognizer : IMrzRecognizer
             paddedImg = new Mat();
             int padding = size[0] - widthPadImg.Height;
             Cv2.CopyMakeBorder(widthPadImg, paddedImg, 0, padding, 0, 0, BorderTypes.Constant, new Scalar(255, 255, 255));
+            widthPadImg.Dispose();
         }
         
         return paddedImg;
