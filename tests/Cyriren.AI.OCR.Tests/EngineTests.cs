@@ -58,7 +58,7 @@ public class EngineTests
     public void Passport_with_a_dark_cut_into_one_side_gives_the_same_fields()
     {
         // The cut leaves the page filling under 95% of its box, so the localizer looks for a fold
-        // and finds no contour point on the box's top side.
+        // and finds a side of the box with no contour point on it.
         using var page = Cv2.ImRead(PassportPath);
         page[new Rect(1100, 770, 330, 660)].SetTo(Scalar.Black);
 
