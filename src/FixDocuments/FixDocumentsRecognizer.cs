@@ -225,8 +225,9 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
 
             if (entityType.Name.StartsWith("mrz"))
             {
-                // A name ending in '1' means TD1. Any other "mrz" name is read as TD3.
-                var mrzType = entityType.Name.Last() == '1' ? MrzType.Td1 : MrzType.Td3;
+                // A name ending in '1' is the upper MRZ line. Any other "mrz" name is read as the
+                // lower one.
+                var mrzType = entityType.Name.Last() == '1' ? MrzType.Upper : MrzType.Lower;
                 var result = _mrzRecognizer.Recognize(recognizedBoxes[0], mrzType, imageToRecognize, _config.Debug);
                 recognizedSegments[boxName] = result;
 

@@ -13,15 +13,5 @@ public enum MrzType
     /// <summary>
     ///     Upper MRZ
     /// </summary>
-    Upper,
-
-    /// <summary>
-    ///     The recognizer's name for the first MRZ line (mrz1), the upper one
-    /// </summary>
-    Td1 = Upper,
-
-    /// <summary>
-    ///     The recognizer's name for the second MRZ line (mrz2), the lower one
-    /// </summary>
-    Td3 = Lower
+    Upper
 }
