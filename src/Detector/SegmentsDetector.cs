@@ -44,31 +44,27 @@ namespace Cyriren.AI.OCR.Detector
             // The output may be laid out as attributes by elements or elements by attributes; the
             // smaller axis is taken as the attributes per box.
             int elementsCount = (int)outputShape[2];
-            int bluesPropCount = (int)outputShape[1];
+            int boxPropsCount = (int)outputShape[1];
 
-            bool isTransposed = elementsCount < bluesPropCount;
+            bool isTransposed = elementsCount < boxPropsCount;
             if (isTransposed)
             {
                 elementsCount = (int)outputShape[1];
-                bluesPropCount = (int)outputShape[2];
+                boxPropsCount = (int)outputShape[2];
             }
 
-            // Only the scale is removed because padding is added at the right and bottom, so box
-            // origins need no offset.
-            float pad = ratio;
-
-            float[,] blues = new float[elementsCount, bluesPropCount];
+            float[,] boxes = new float[elementsCount, boxPropsCount];
             for (int i = 0; i < elementsCount; i++)
             {
-                for (int j = 0; j < bluesPropCount; j++)
+                for (int j = 0; j < boxPropsCount; j++)
                 {
                     if (isTransposed)
                     {
-                        blues[i, j] = outputArr[i * bluesPropCount + j];
+                        boxes[i, j] = outputArr[i * boxPropsCount + j];
                     }
                     else
                     {
-                        blues[i, j] = outputArr[j * elementsCount + i];
+                        boxes[i, j] = outputArr[j * elementsCount + i];
                     }
                 }
             }
@@ -78,7 +74,7 @@ namespace Cyriren.AI.OCR.Detector
 
             for (int i = 0; i < elementsCount; i++)
             {
-                float conf = blues[i, 4];
+                float conf = boxes[i, 4];
                 // Column 4 is the score; boxes under 0.25 are dropped before suppression and never
                 // enter the output.
                 if (conf < 0.25)
@@ -89,21 +85,23 @@ namespace Cyriren.AI.OCR.Detector
 
                 // Converts a centre to the top-left corner, and the next steps map it from model
                 // space back to page pixels.
-                blues[i, 0] = blues[i, 0] - blues[i, 2] / 2;
-                blues[i, 1] = blues[i, 1] - blues[i, 3] / 2;
+                boxes[i, 0] = boxes[i, 0] - boxes[i, 2] / 2;
+                boxes[i, 1] = boxes[i, 1] - boxes[i, 3] / 2;
 
-                blues[i, 0] = blues[i, 0] / pad;
-                blues[i, 1] = blues[i, 1] / pad;
-                blues[i, 2] = blues[i, 2] / pad;
-                blues[i, 3] = blues[i, 3] / pad;
+                // Only the scale is removed because padding is added at the right and bottom, so
+                // box origins need no offset.
+                boxes[i, 0] = boxes[i, 0] / ratio;
+                boxes[i, 1] = boxes[i, 1] / ratio;
+                boxes[i, 2] = boxes[i, 2] / ratio;
+                boxes[i, 3] = boxes[i, 3] / ratio;
 
                 // From here columns 2 and 3 hold right and bottom edges clipped to the image, not
                 // width and height. The left and top edges are clamped to 0 only after that, so
                 // clipping them does not move the right and bottom edges.
-                blues[i, 2] = Math.Min(image.Width, blues[i, 0] + blues[i, 2]);
-                blues[i, 3] = Math.Min(image.Height, blues[i, 1] + blues[i, 3]);
-                blues[i, 0] = Math.Max(0, blues[i, 0]);
-                blues[i, 1] = Math.Max(0, blues[i, 1]);
+                boxes[i, 2] = Math.Min(image.Width, boxes[i, 0] + boxes[i, 2]);
+                boxes[i, 3] = Math.Min(image.Height, boxes[i, 1] + boxes[i, 3]);
+                boxes[i, 0] = Math.Max(0, boxes[i, 0]);
+                boxes[i, 1] = Math.Max(0, boxes[i, 1]);
 
                 elements.Add(new() { Index = i, Conf = conf });
             }
@@ -119,22 +117,22 @@ namespace Cyriren.AI.OCR.Detector
                 int first = elements[i].Index;
 
                 float l, r, t, b;
-                l = blues[first, 0];
-                r = blues[first, 2];
-                t = blues[first, 1];
-                b = blues[first, 3];
+                l = boxes[first, 0];
+                r = boxes[first, 2];
+                t = boxes[first, 1];
+                b = boxes[first, 3];
 
-                float bluesArea = (r - l) * (b - t);
+                float firstArea = (r - l) * (b - t);
 
                 for (int j = i + 1; j < elements.Count;)
                 {
                     int second = elements[j].Index;
 
                     float l2, r2, t2, b2;
-                    l2 = blues[second, 0];
-                    r2 = blues[second, 2];
-                    t2 = blues[second, 1];
-                    b2 = blues[second, 3];
+                    l2 = boxes[second, 0];
+                    r2 = boxes[second, 2];
+                    t2 = boxes[second, 1];
+                    b2 = boxes[second, 3];
 
                     float intersectionLeft = Math.Max(l, l2);
                     float intersectionTop = Math.Max(t, t2);
@@ -148,10 +146,10 @@ namespace Cyriren.AI.OCR.Detector
                         continue;
                     }
 
-                    float current2Area = (r2 - l2) * (b2 - t2);
+                    float secondArea = (r2 - l2) * (b2 - t2);
                     float intersectionArea = (intersectionRight - intersectionLeft) * (intersectionBottom - intersectionTop);
 
-                    if (intersectionArea / (bluesArea + current2Area - intersectionArea) > thresholdIoU)
+                    if (intersectionArea / (firstArea + secondArea - intersectionArea) > thresholdIoU)
                     {
                         elements.RemoveAt(j);
                         toRemove.Add(second);
@@ -175,13 +173,13 @@ namespace Cyriren.AI.OCR.Detector
                 // Slots 4 to 6 are left 0 here for the sorter to fill with block, line and word
                 // numbers; slot 7 holds the index of the best class column.
                 nmsOutput[counter] = new int[8];
-                nmsOutput[counter][0] = (int)blues[i, 0];
-                nmsOutput[counter][1] = (int)blues[i, 1];
+                nmsOutput[counter][0] = (int)boxes[i, 0];
+                nmsOutput[counter][1] = (int)boxes[i, 1];
                 // Casting each edge before subtracting keeps the width consistent with the
                 // truncated left edge.
-                nmsOutput[counter][2] = (int)blues[i, 2] - (int)blues[i, 0];
-                nmsOutput[counter][3] = (int)blues[i, 3] - (int)blues[i, 1];
-                nmsOutput[counter][7] = Argmax(blues, i, 4, bluesPropCount - 1);
+                nmsOutput[counter][2] = (int)boxes[i, 2] - (int)boxes[i, 0];
+                nmsOutput[counter][3] = (int)boxes[i, 3] - (int)boxes[i, 1];
+                nmsOutput[counter][7] = Argmax(boxes, i, 4, boxPropsCount - 1);
 
                 counter++;
             }
