@@ -158,7 +158,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
         }
 
         // Built at most once, and only if some field needs the rotated view.
-        var localizedImagePerportRotated = new Lazy<Mat>(() =>
+        var localizedImageRotated = new Lazy<Mat>(() =>
         {
             var result = new Mat();
             Cv2.Rotate(localizedImage, result, RotateFlags.Rotate90Counterclockwise);
@@ -183,7 +183,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
 
             if (entityType.Rotate)
             {
-                imageToRecognize = localizedImagePerportRotated.Value;
+                imageToRecognize = localizedImageRotated.Value;
             }
 
             var recognizedBoxes = new int[box.Count][];
@@ -269,9 +269,9 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
             }
         }
 
-        if (localizedImagePerportRotated.IsValueCreated)
+        if (localizedImageRotated.IsValueCreated)
         {
-            localizedImagePerportRotated.Value.Dispose();
+            localizedImageRotated.Value.Dispose();
         }
 
         // Runs after every field is read, so decoded MRZ values can change the per-field results.
@@ -287,9 +287,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
             }
         }
 
-        var result2 = BuildDocument(document.Pattern.Name, recognizedSegments);
-
-        return result2;
+        return BuildDocument(document.Pattern.Name, recognizedSegments);
     }
     
     /// <summary>
@@ -301,7 +299,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
     {
         var recognitionModelInputSize = _config.RecognitionModelInputShape;
 
-        var aspectRatioModel = (double)recognitionModelInputSize[0] / (double)recognitionModelInputSize[1];
+        var aspectRatioModel = (double)recognitionModelInputSize[0] / recognitionModelInputSize[1];
 
         var aspectRatioBoundingBox = (double)box[3] / box[2];
 
