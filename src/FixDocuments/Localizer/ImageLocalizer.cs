@@ -234,13 +234,13 @@ internal class ImageLocalizer : IImageLocalizer
         var cHori = pts.OrderBy(p => p.X).ToArray();
         var cVert = cHori.Take(2).OrderBy(p => p.Y).ToArray();
         var tl = cVert[0];
-        var tr = cVert[1];
+        var bl = cVert[1];
 
         var cExtremes = cHori.Skip(2).OrderByDescending(p => Distance(p, tl)).ToArray();
-        var bl = cExtremes[0];
-        var br = cExtremes[1];
+        var br = cExtremes[0];
+        var tr = cExtremes[1];
 
-        return [tl, tr, bl, br];
+        return [tl, bl, br, tr];
     }
 
     private static float Distance(Point p1, Point p2)
