@@ -197,7 +197,7 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
                 {
                     for (int j = 0; j < categoryFields.Count; j++)
                     {
-                        costs[i, j] = EuclideanDistance([.. categoryBoxes[i]], categoryFields[j]);
+                        costs[i, j] = EuclideanDistance(categoryBoxes[i], categoryFields[j]);
                     }
                 }
 
@@ -246,22 +246,22 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
         
         // This counts boxes already placed by class or MRZ rules. It is added to the matched count
         // in the normalisation below.
-        var lineCombineCost = res.Values.Sum(x => x.Count);
+        var placedBoxesCount = res.Values.Sum(x => x.Count);
         var multiRowFields = new HashSet<string>(GetMultirowFields(fields));
-        var unlabeledIndices = patternFields.Where(kvp => !multiRowFields.Contains(kvp.Key)).Select(kvp => kvp.Key).ToList();
+        var unlabeledNames = patternFields.Where(kvp => !multiRowFields.Contains(kvp.Key)).Select(kvp => kvp.Key).ToList();
         
         // Each multirow field gets three rows, so up to three boxes can be gathered as its lines.
         // Every cell starts at float.MaxValue, so rows and columns that are not filled stay very
         // costly.
-        float[,] mappingCosts = new float[unlabeledIndices.Count + 3 * multiRowFields.Count, availableBoxes.Count];    
+        float[,] mappingCosts = new float[unlabeledNames.Count + 3 * multiRowFields.Count, availableBoxes.Count];    
         
         for (int i = 0; i < mappingCosts.GetLength(0); i++)
         for (int j = 0; j < mappingCosts.GetLength(1); j++)
             mappingCosts[i, j] = float.MaxValue;
         
-        for (int i = 0; i < unlabeledIndices.Count; i++)
+        for (int i = 0; i < unlabeledNames.Count; i++)
         {
-            var name = unlabeledIndices[i];
+            var name = unlabeledNames[i];
             for (int j = 0; j < availableBoxes.Count; j++)
             {
                 mappingCosts[i, j] = EuclideanDistance(availableBoxes[j], patternFields[name][0]);
@@ -279,7 +279,7 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
                 lineNames.Add(name);
                 for (int j = 0; j < availableBoxes.Count; j++)
                 {
-                    mappingCosts[unlabeledIndices.Count + lineIndex, j] = EuclideanDistance(availableBoxes[j], patternFields[name][0]);
+                    mappingCosts[unlabeledNames.Count + lineIndex, j] = EuclideanDistance(availableBoxes[j], field);
                 }
                 lineIndex++;
             }
@@ -297,15 +297,15 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
             
             if (assignedIndex < 0) continue;
             
-            if (assignedIndex < unlabeledIndices.Count)
+            if (assignedIndex < unlabeledNames.Count)
             {
-                var key = unlabeledIndices[assignedIndex];
+                var key = unlabeledNames[assignedIndex];
                 if (!res.ContainsKey(key)) res[key] = new List<int[]>();
                 res[key].Add(availableBoxes[i].ToArray());
                 continue;
             }
             
-            var value = lineNames[assignedIndex - unlabeledIndices.Count];
+            var value = lineNames[assignedIndex - unlabeledNames.Count];
             if (!multiRowRes.ContainsKey(value)) multiRowRes[value] = new List<int[]>();
             multiRowRes[value].Add(availableBoxes[i].ToArray());
         }
@@ -325,12 +325,12 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
         double distance = mappingCost + minDistance;
         // Max(1, …) keeps the divisor from being zero when no free box was matched to any field.
         var countOfBoxes = Math.Max(1, mappingResult.Count(x => x >= 0));
-        distance /= (countOfBoxes + lineCombineCost);
+        distance /= (countOfBoxes + placedBoxesCount);
         // The score is divided by the matched count twice. The second divisor is the matched count
         // relative to the larger of the field-name count and the raw box count. So with 10 boxes,
         // 10 names and only 5 matched, the score is doubled compared with all 10 matched, which
         // penalises templates that leave much unassigned.
-        distance /= (countOfBoxes + lineCombineCost) / (double)Math.Max(fields.Count, boxes.Length);
+        distance /= (countOfBoxes + placedBoxesCount) / (double)Math.Max(fields.Count, boxes.Length);
 
         return (res, distance);
     }
@@ -390,14 +390,14 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
             throw new InvalidOperationException($"Не удалось найти оптимальное решение. Статус: {status}");
         }
 
-        int[] es = new int[n];
+        int[] assigned = new int[n];
         
         for (int i = 0; i < n; i++)
         {
             if (assignment.RightMate(i) >= m)
-                es[i] = -1;
+                assigned[i] = -1;
             else
-                es[i] = assignment.RightMate(i);
+                assigned[i] = assignment.RightMate(i);
         }
 
         // The returned cost is summed from the original float costs over real pairs only. Padding
@@ -405,13 +405,13 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
         double minCost = 0;
         for (int i = 0; i < n; i++)
         {
-            if (es[i] != -1)
+            if (assigned[i] != -1)
             {
-                minCost += costs[i, es[i]];
+                minCost += costs[i, assigned[i]];
             }
         }
         
-        return (es, minCost);
+        return (assigned, minCost);
     }
     
     
@@ -476,14 +476,14 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
                 if (x <= xNext && xNext <= xMax)
                 {
                     intersectionLength = (double)Math.Abs(xNext - xMax)
-                                         / (double)(Math.Max(xMax, xMaxNext) -
-                                                    Math.Min(x, xNext));
+                                         / (Math.Max(xMax, xMaxNext) -
+                                            Math.Min(x, xNext));
                 }
                 else if (xNext <= x && x <= xMaxNext)
                 {
                     intersectionLength = (double)Math.Abs(x - xMaxNext)
-                                         / (double)(Math.Max(xMax, xMaxNext) -
-                                                    Math.Min(x, xNext));
+                                         / (Math.Max(xMax, xMaxNext) -
+                                            Math.Min(x, xNext));
                 }
 
                 // Merging needs closeness × horizontal overlap ratio > 0.4. For example, a 0 gap
@@ -534,14 +534,14 @@ internal class FixDocumentCategorizer : IFixDocumentCategorizer
                 if (y <= yNext && yNext <= yMax)
                 {
                     intersectionLength = (double)Math.Abs(yNext - yMax)
-                                         / (double)(Math.Max(yMax, yMaxNext) -
-                                                    Math.Min(y, yNext));
+                                         / (Math.Max(yMax, yMaxNext) -
+                                            Math.Min(y, yNext));
                 }
                 else if (yNext <= y && y <= yMaxNext)
                 {
                     intersectionLength = (double)Math.Abs(y - yMaxNext)
-                                         / (double)(Math.Max(yMax, yMaxNext) -
-                                                    Math.Min(y, yNext));
+                                         / (Math.Max(yMax, yMaxNext) -
+                                            Math.Min(y, yNext));
                 }
 
                 var distAgreementX = Math.Max(0, Math.Min(1, 1 - distX / (size.Width * 0.07) )) * intersectionLength;
