@@ -101,8 +101,7 @@ internal class MrzRecognizer : IMrzRecognizer
         // 40x400 crop gives min(0.8, 0.64) = 0.64, which is about 26x256. The remaining 6 rows are
         // then padded.
         var ratio = Math.Min((float)size[0] / image.Height, (float)size[1] / image.Width);
-        Mat resizedImg = image;
-        resizedImg = new Mat();
+        Mat resizedImg = new Mat();
         Cv2.Resize(image, resizedImg, new Size(), ratio, ratio, InterpolationFlags.Cubic);
         
         // 宽度填充（黑色）
