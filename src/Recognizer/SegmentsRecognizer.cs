@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
-using System.Diagnostics;
 using System.IO;
 
 namespace Cyriren.AI.OCR.Recognizer
@@ -52,9 +51,6 @@ namespace Cyriren.AI.OCR.Recognizer
             if (boxes.Length == 0)
                 return Array.Empty<Segment>();
 
-            Stopwatch sw = new();
-            sw.Start();
-            
             List<string> results = new();
             List<Mat> images = new();
 
