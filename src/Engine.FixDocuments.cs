@@ -28,7 +28,7 @@ public static class Engine
         // logger.
         logger ??= NullLogger.Instance;
 
-        // The weights path is relative, so it resolves against the process working directory.
+        // The weights path is relative, so it resolves against the application's base directory.
         var detector = new SegmentsDetector(
             new SegmentsDetectorConfig
             {

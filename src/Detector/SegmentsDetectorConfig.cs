@@ -4,7 +4,7 @@ public record SegmentsDetectorConfig
 {
     public SegmentsDetectorConfig()
     {
-        // Relative path, so the model location depends on the working directory.
+        // Relative path, resolved against the application's base directory, not the working one.
         Path = System.IO.Path.Combine("Detector", "Weights", "detection_model_1805.onnx");
         InputShape = [1024, 1024];
     }

@@ -4,8 +4,8 @@ public record SegmentRecognizerConfig
 {
     public SegmentRecognizerConfig()
     {
-        // This relative path is resolved against the process's current directory, not the
-        // executable's folder.
+        // This relative path is resolved against the application's base directory, not the
+        // process's current directory.
         ModelsFolderPath = Path.Combine("Recognizer", "Weights");
 
         TypeWrittenRuModel = new RecognitionModelConfig
