@@ -54,8 +54,6 @@ namespace Cyriren.AI.OCR.Recognizer
             List<string> results = new();
             List<Mat> images = new();
 
-            List<int> classificationResults = new();
-
             List<Mat> oneClassBatch = new();
 
             const int imagesBatchSize = 64;
@@ -84,7 +82,6 @@ namespace Cyriren.AI.OCR.Recognizer
                     for (int j = 0; j < outputTensor.Dimensions[0]; j++)
                     {
                         int classificationResult = (int)outputTensor[new[] { j }];
-                        classificationResults.Add(classificationResult);
 
                         // A class outside 0 to 2 adds no text, which leaves results shorter than
                         // boxes and breaks the index pairing in ConvertToSegments.
