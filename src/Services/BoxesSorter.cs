@@ -150,17 +150,17 @@ namespace Cyriren.AI.OCR.Services
             var paragraphBoxes = paragraphs.Select(p => BoxesUnion(p.Select(lb => lb.Item1).ToList())).ToList();
             // Smallest paragraphs come first, so each moves into the smallest larger one that
             // holds it.
-            var idxsToRemove = Enumerable.Range(0, paragraphs.Count)
+            var idxsByArea = Enumerable.Range(0, paragraphs.Count)
                                   .OrderBy(i => paragraphBoxes[i][2] * paragraphBoxes[i][3])
                                   .ToList();
-            var filteredIdxs = new List<int>();
+            var mergedIdxs = new List<int>();
 
-            for (var i = 0; i < idxsToRemove.Count; i++)
+            for (var i = 0; i < idxsByArea.Count; i++)
             {
-                var idx1 = idxsToRemove[i];
-                for (var j = i + 1; j < idxsToRemove.Count; j++)
+                var idx1 = idxsByArea[i];
+                for (var j = i + 1; j < idxsByArea.Count; j++)
                 {
-                    var idx2 = idxsToRemove[j];
+                    var idx2 = idxsByArea[j];
 
                     var intersectionArea = CalcIntersectionArea(paragraphBoxes[idx1], paragraphBoxes[idx2]);
                     // Measures how much of the smaller paragraph's box the larger one covers;
@@ -169,8 +169,8 @@ namespace Cyriren.AI.OCR.Services
 
                     if (iom > 0.8)
                     {
-                        if (!filteredIdxs.Contains(idx1))
-                            filteredIdxs.Add(idx1);
+                        if (!mergedIdxs.Contains(idx1))
+                            mergedIdxs.Add(idx1);
 
                         paragraphs[idx2].AddRange(paragraphs[idx1]);
 
@@ -182,7 +182,7 @@ namespace Cyriren.AI.OCR.Services
 
             // Removes from the highest index down so earlier removals do not shift the indexes
             // still pending.
-            foreach (var idx in filteredIdxs.OrderByDescending(x => x))
+            foreach (var idx in mergedIdxs.OrderByDescending(x => x))
             {
                 paragraphs.RemoveAt(idx);
                 paragraphBoxes.RemoveAt(idx);
