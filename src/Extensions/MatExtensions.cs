@@ -72,6 +72,8 @@ internal static class MatExtensions
         {
             var bgr = new Mat();
             Cv2.CvtColor(result, bgr, result.Channels() == 1 ? ColorConversionCodes.GRAY2BGR : ColorConversionCodes.BGRA2BGR);
+            if (!ReferenceEquals(result, image))
+                result.Dispose();
             result = bgr;
         }
 
